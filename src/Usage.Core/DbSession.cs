@@ -1,5 +1,6 @@
 using System;
 using System.Threading.Tasks;
+using Microsoft.EntityFrameworkCore;
 
 namespace Belroto.Audit.Usage.Core;
 
@@ -7,6 +8,12 @@ public class DbSession : IDbSession
 {
     #region IDisposable
     private bool disposedValue;
+
+    public DbSession(IDbContextFactory<UsageDbContext> dbContextFactory)
+    {
+        this.UsageDbContext = dbContextFactory.CreateDbContext();
+        this.IsSaveOnDispose = true;
+    }
 
     /// <summary>
     /// The EF database context.

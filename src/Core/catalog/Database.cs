@@ -65,7 +65,7 @@ namespace Belroto.Audit.Usage.Core.Catalog
         public bool DbShowInDialog { get; set; }
         public string? DbType { get; set; }
 
-        public string DbStoragePath { get; set; }
+        public string? DbStoragePath { get; set; }
 
         public string? ManagerList { get; set; }
         public string? NoAccessList { get; set; }

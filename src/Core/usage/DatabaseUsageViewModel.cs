@@ -1,5 +1,3 @@
-using Telerik.Windows.Controls;
-
 namespace Belroto.Audit.Usage.Core.Usage;
 
 public class DatabaseSummary

@@ -12,6 +12,7 @@ using Belroto.Audit.Usage.Core.Catalog;
 using Belroto.Audit.Usage.Core.Usage;
 using Belroto.Audit.Usage.Dxl;
 using Belroto.Audit.Usage.Util;
+using User = Belroto.Audit.Usage.Core.Catalog.User;
 
 namespace Belroto.Audit.Usage.Services
 {

@@ -41,9 +41,9 @@ public class DN_Components
 
 }
 
-public class NotesUtils
+public static class NotesUtils
 {
-    public static string DnAbbreviate(string name)
+    public static string DnAbbreviate(this string name)
     {
         name = name.Trim();
 
@@ -165,7 +165,7 @@ public class NotesUtils
         return components.ToString();
     }
 
-    public static DN_Components DnParse(string name)
+    public static DN_Components DnParse(this string name)
     {
         var components = new DN_Components();
         foreach (var entry in SplitName(name))
