@@ -27,7 +27,7 @@ namespace Belroto.Audit.Usage;
 /// </summary>
 public partial class App
 {
-    public static ILoggerFactory? LoggerFactory { get; private set; }
+    public static ILoggerFactory? LoggerFactory { get => Util.App.LoggerFactory; private set => Util.App.LoggerFactory = value; }
 
     public FilterManager? FilterManager { get; private set; }
 
