@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using Telerik.Windows.Controls;
-using Telerik.Windows.Controls.FixedDataVirtualization;
 using Telerik.Windows.Controls.GridView;
 using Telerik.Windows.Data;
 
