@@ -123,6 +123,21 @@ internal class WindowFactory : IWindowFactory
         dataExportDialog.ShowDialog();
     }
 
+    public bool ShowAddColumnsDialog(object modalOwner, AddColumnsViewModel viewModel)
+    {
+        var addColumnsDialog = new AddColumnsDialog(viewModel) {Owner = modalOwner as ContentControl};
+        addColumnsDialog.ShowDialog();
+        return addColumnsDialog.DialogResult ?? false;
+    }
+
+    public SavedDataConfiguration? ShowSdcPicker(object modalOwner, SdcManager sdcManager)
+    {
+        var viewModel = new SdcPickerViewModel(sdcManager);
+        var sdcPickerDialog = new SdcPickerDialog(viewModel) {Owner = modalOwner as ContentControl};
+        sdcPickerDialog.ShowDialog();
+        return sdcPickerDialog.DialogResult == true ? viewModel.SelectedItem : null;
+    }
+
     public async Task<T> ShowProgress<T>(object modalOwner, Func<IProgress<string>, CancellationToken, Task<T>> workAsync, string title = "")
     {
         var showDelay = TimeSpan.FromMilliseconds(300);      // we MAY show the dialog after this delay

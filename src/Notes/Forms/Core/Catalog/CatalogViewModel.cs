@@ -201,7 +201,7 @@ public class CatalogViewModel : ViewModelBase
         return instant.Value
             .InZone(DateTimeZoneProviders.Tzdb.GetSystemDefault())
             .LocalDateTime
-            .ToString("g");
+            .ToString("g", null);
     }
 
     #region Sorting
