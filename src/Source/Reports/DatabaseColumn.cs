@@ -29,9 +29,6 @@ public abstract class BaseColumn : IColumn {
         if(ColumnType == ColumnType.Name) {
             return NotesUtils.DnAbbreviate(value?.ToString() ?? "");
         }
-        if(ColumnType == ColumnType.DateTime && value is string text && NodaTime.Text.InstantPattern.ExtendedIso.Parse(text) is { Success: true } instant) {
-            return NodaTime.Text.InstantPattern.CreateWithInvariantCulture("uuuu-MM-dd HH:mm:ss.FFFFFFFFF").Format(instant.Value);
-        }
         return value ?? "";
     }
 
