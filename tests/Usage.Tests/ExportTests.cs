@@ -165,7 +165,7 @@ public class ExportTests
         Assert.Equal(new[]
         {
             $"apps/b.nsf\t44\t\t{Today.PlusMonths(-1).PlusDays(1):yyyy-MM-dd}",
-            $"mail/a.nsf\t19\t2024-03-01 10:30:00\t{Today:yyyy-MM-dd}",
+            $"mail/a.nsf\t19\t2024-03-01T10:30:00.000000000Z\t{Today:yyyy-MM-dd}",
             "empty.nsf\t0\t\t",
         }, File.ReadAllLines(export.CsvConfiguration.Path));
     }
