@@ -89,10 +89,19 @@ namespace Telerik.Windows.Controls
         }
     }
 
-    /// <summary>A password box (WPF's is sealed, so this one holds one) that raises PasswordChanged.</summary>
+    /// <summary>A password box (WPF's is sealed, so this one holds one) that raises PasswordChanged and keeps a watermark.</summary>
     public class RadPasswordBox : ContentControl
     {
         public static readonly RoutedEvent PasswordChangedEvent = PasswordBox.PasswordChangedEvent.AddOwner(typeof(RadPasswordBox));
+
+        public static readonly DependencyProperty WatermarkContentProperty = DependencyProperty.Register(
+            nameof(WatermarkContent), typeof(object), typeof(RadPasswordBox));
+
+        public object? WatermarkContent
+        {
+            get => GetValue(WatermarkContentProperty);
+            set => SetValue(WatermarkContentProperty, value);
+        }
 
         private readonly PasswordBox box = new();
 
@@ -112,6 +121,8 @@ namespace Telerik.Windows.Controls
     }
 
     public class RadMenu : Menu;
+
+    public class RadMenuSeparatorItem : Separator;
 
     /// <summary>A menu item whose Click carries a <see cref="RadRoutedEventArgs"/>.</summary>
     public class RadMenuItem : MenuItem
@@ -199,17 +210,47 @@ namespace Telerik.Windows.Controls
         }
     }
 
-    /// <summary>Shows its content, with the wait cursor while busy.</summary>
+    /// <summary>Shows its content, with the wait cursor while busy, and over it then its busy content.</summary>
     public class RadBusyIndicator : ContentControl
     {
         public static readonly DependencyProperty IsBusyProperty = DependencyProperty.Register(
             nameof(IsBusy), typeof(bool), typeof(RadBusyIndicator), new PropertyMetadata(false,
                 (d, e) => ((RadBusyIndicator)d).Cursor = (bool)e.NewValue ? Cursors.Wait : null));
 
+        public static readonly DependencyProperty BusyContentProperty = DependencyProperty.Register(
+            nameof(BusyContent), typeof(object), typeof(RadBusyIndicator));
+
+        public RadBusyIndicator()
+        {
+            // The content, and while busy a box with the busy content that covers (and so blocks) it.
+            var busy = new FrameworkElementFactory(typeof(ContentPresenter));
+            busy.SetValue(ContentPresenter.ContentProperty, new TemplateBindingExtension(BusyContentProperty));
+            busy.SetValue(HorizontalAlignmentProperty, HorizontalAlignment.Center);
+            busy.SetValue(VerticalAlignmentProperty, VerticalAlignment.Center);
+            var cover = new FrameworkElementFactory(typeof(Border));
+            cover.SetValue(Border.BackgroundProperty, new SolidColorBrush(Color.FromArgb(0xA0, 0xFF, 0xFF, 0xFF)));
+            cover.SetBinding(VisibilityProperty, new Binding(nameof(IsBusy))
+            {
+                RelativeSource = RelativeSource.TemplatedParent,
+                Converter = new BooleanToVisibilityConverter(),
+            });
+            cover.AppendChild(busy);
+            var grid = new FrameworkElementFactory(typeof(Grid));
+            grid.AppendChild(new FrameworkElementFactory(typeof(ContentPresenter)));
+            grid.AppendChild(cover);
+            Template = new ControlTemplate(typeof(RadBusyIndicator)) { VisualTree = grid };
+        }
+
         public bool IsBusy
         {
             get => (bool)GetValue(IsBusyProperty);
             set => SetValue(IsBusyProperty, value);
+        }
+
+        public object? BusyContent
+        {
+            get => GetValue(BusyContentProperty);
+            set => SetValue(BusyContentProperty, value);
         }
     }
 
