@@ -63,7 +63,8 @@ namespace Belroto.Audit.Usage.Core.Filter
             GroupedFilters.GroupDescriptions.Add(new PropertyGroupDescription("Group"));
         }
 
-        public IFilterViewModel? SelectedFilter { get; set; }
+        public IFilterViewModel? SelectedFilter { get => selectedFilter; set { selectedFilter = value; OnPropertyChanged(nameof(SelectedFilter)); } }
+        private IFilterViewModel? selectedFilter;
 
         public DelegateCommand CloseCommand { get; private set; }
         public DelegateCommand RemoveFilterCommand { get; private set; }
