@@ -143,10 +143,18 @@ namespace Telerik.Windows.Controls
         }
     }
 
-    /// <summary>A context menu that knows the element it was opened on.</summary>
+    /// <summary>A context menu that knows the element it was opened on, attached to an element as its context menu.</summary>
     public class RadContextMenu : ContextMenu
     {
+        public static new readonly DependencyProperty ContextMenuProperty = DependencyProperty.RegisterAttached(
+            "ContextMenu", typeof(RadContextMenu), typeof(RadContextMenu), new PropertyMetadata(null,
+                (d, e) => ((FrameworkElement)d).ContextMenu = (RadContextMenu?)e.NewValue));
+
         private DependencyObject? clicked;
+
+        public static RadContextMenu? GetContextMenu(DependencyObject element) => (RadContextMenu?)element.GetValue(ContextMenuProperty);
+
+        public static void SetContextMenu(DependencyObject element, RadContextMenu? value) => element.SetValue(ContextMenuProperty, value);
 
         protected override void OnOpened(RoutedEventArgs e)
         {
@@ -168,9 +176,19 @@ namespace Telerik.Windows.Controls
         }
     }
 
-    /// <summary>The docking area: a dock panel of panes whose shown/hidden layout saves to and loads from a stream.</summary>
+    /// <summary>The docking area: a dock panel of panes whose shown/hidden layout saves to and loads from a stream;
+    /// its split containers dock on their sides and its document host fills the rest.</summary>
     public class RadDocking : DockPanel
     {
+        public object? DocumentHost { get; set; }
+
+        protected override void OnInitialized(EventArgs e)
+        {
+            base.OnInitialized(e);
+            if (DocumentHost is UIElement host)
+                Children.Add(host);
+        }
+
         public void SaveLayout(Stream destination) =>
             new XElement("RadDocking", Panes().Select(pane =>
                 new XElement("RadPane", new XAttribute("Name", pane.Name), new XAttribute("IsHidden", pane.IsHidden))))
@@ -202,6 +220,19 @@ namespace Telerik.Windows.Controls
             nameof(IsHidden), typeof(bool), typeof(RadPane), new FrameworkPropertyMetadata(false,
                 FrameworkPropertyMetadataOptions.BindsTwoWayByDefault,
                 (d, e) => ((RadPane)d).Visibility = (bool)e.NewValue ? Visibility.Collapsed : Visibility.Visible));
+
+        public RadPane()
+        {
+            // The header docked over the content, which fills the rest (the default template stacks them).
+            var header = new FrameworkElementFactory(typeof(ContentPresenter));
+            header.SetValue(ContentPresenter.ContentSourceProperty, "Header");
+            header.SetValue(DockPanel.DockProperty, Dock.Top);
+            header.SetValue(MarginProperty, new Thickness(4, 2, 4, 2));
+            var panel = new FrameworkElementFactory(typeof(DockPanel));
+            panel.AppendChild(header);
+            panel.AppendChild(new FrameworkElementFactory(typeof(ContentPresenter)));
+            Template = new ControlTemplate(typeof(RadPane)) { VisualTree = panel };
+        }
 
         public bool IsHidden
         {

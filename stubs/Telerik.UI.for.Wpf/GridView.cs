@@ -38,6 +38,9 @@ namespace Telerik.Windows.Controls
         /// <summary>Raised after the user has sorted the grid.</summary>
         public event EventHandler<GridViewSortedEventArgs>? Sorted;
 
+        /// <summary>The selected items (DataGrid keeps them in an ObservableCollection&lt;object&gt;); adding and removing selects.</summary>
+        public new ObservableCollection<object> SelectedItems => (ObservableCollection<object>)base.SelectedItems;
+
         protected override DependencyObject GetContainerForItemOverride() => new GridViewRow();
 
         protected override void OnSorting(DataGridSortingEventArgs eventArgs)
@@ -94,7 +97,7 @@ namespace Telerik.Windows.Controls
 #nullable restore annotations
     }
 
-    /// <summary>A text column showing the data member it binds; its unique name defaults to that member's path.</summary>
+    /// <summary>A text column showing the data member it binds, or its cell template; its unique name defaults to that member's path.</summary>
     public class GridViewDataColumn : DataGridTextColumn
     {
         private string? uniqueName;
@@ -109,6 +112,19 @@ namespace Telerik.Windows.Controls
         {
             get => Binding;
             set => Binding = value;
+        }
+
+        /// <summary>When set, each cell shows its row's item through this template instead of as text.</summary>
+        public DataTemplate? CellTemplate { get; set; }
+
+        protected override FrameworkElement GenerateElement(DataGridCell cell, object dataItem)
+        {
+            if (CellTemplate == null)
+                return base.GenerateElement(cell, dataItem);
+
+            var presenter = new ContentPresenter { ContentTemplate = CellTemplate };
+            presenter.SetBinding(ContentPresenter.ContentProperty, new Binding());
+            return presenter;
         }
     }
 
