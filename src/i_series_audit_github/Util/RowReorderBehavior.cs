@@ -27,18 +27,29 @@ public static class RowReorderBehavior
         }
 
         grid.AllowDrop = (bool)e.NewValue;
+        grid.PreviewMouseLeftButtonDown -= Grid_PreviewMouseLeftButtonDown;
         grid.PreviewMouseMove -= Grid_PreviewMouseMove;
         grid.Drop -= Grid_Drop;
         if (grid.AllowDrop)
         {
+            grid.PreviewMouseLeftButtonDown += Grid_PreviewMouseLeftButtonDown;
             grid.PreviewMouseMove += Grid_PreviewMouseMove;
             grid.Drop += Grid_Drop;
         }
     }
 
+    private static Point pressedAt;
+
+    private static void Grid_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+    {
+        pressedAt = e.GetPosition(null);
+    }
+
     private static void Grid_PreviewMouseMove(object sender, MouseEventArgs e)
     {
-        if (e.LeftButton == MouseButtonState.Pressed && RowOf(e.OriginalSource) is { } row)
+        var moved = e.GetPosition(null) - pressedAt;
+        if (e.LeftButton == MouseButtonState.Pressed && RowOf(e.OriginalSource) is { } row
+            && (Math.Abs(moved.X) > SystemParameters.MinimumHorizontalDragDistance || Math.Abs(moved.Y) > SystemParameters.MinimumVerticalDragDistance))
         {
             DragDrop.DoDragDrop(row, new DataObject(typeof(RowReorderBehavior), row.DataContext), DragDropEffects.Move);
         }
