@@ -24,16 +24,7 @@ public sealed class NotifyTask<T> : INotifyPropertyChanged
 
     public T Result => task.Status == TaskStatus.RanToCompletion ? task.Result : default!;
 
-    public bool IsCompleted => task.IsCompleted;
-
     public bool IsNotCompleted => !task.IsCompleted;
-
-    public bool IsSuccessfullyCompleted => task.Status == TaskStatus.RanToCompletion;
-
-    public bool IsFaulted => task.IsFaulted;
-
-    /// <summary>The message of the task's (first) exception, or null.</summary>
-    public string? ErrorMessage => task.Exception?.InnerException?.Message;
 
     private async Task WatchAsync()
     {
@@ -43,10 +34,10 @@ public sealed class NotifyTask<T> : INotifyPropertyChanged
         }
         catch
         {
-            // The failure shows through IsFaulted and ErrorMessage.
+            // A failed task leaves the default result.
         }
 
-        foreach (var name in new[] { nameof(Result), nameof(IsCompleted), nameof(IsNotCompleted), nameof(IsSuccessfullyCompleted), nameof(IsFaulted), nameof(ErrorMessage) })
+        foreach (var name in new[] { nameof(Result), nameof(IsNotCompleted) })
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
     }
 }

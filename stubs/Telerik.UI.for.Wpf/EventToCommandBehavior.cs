@@ -52,14 +52,11 @@ public class EventBindingCollection : FreezableCollection<EventBinding>
 }
 
 /// <summary>Runs <see cref="Command"/> when the event named <see cref="EventName"/> is raised, with the
-/// event's data as the parameter when <see cref="PassEventArgsToCommand"/>, otherwise <see cref="CommandParameter"/>.</summary>
+/// event's data as the parameter when <see cref="PassEventArgsToCommand"/>.</summary>
 public class EventBinding : Freezable
 {
     public static readonly DependencyProperty CommandProperty = DependencyProperty.Register(
         nameof(Command), typeof(ICommand), typeof(EventBinding));
-
-    public static readonly DependencyProperty CommandParameterProperty = DependencyProperty.Register(
-        nameof(CommandParameter), typeof(object), typeof(EventBinding));
 
     public static readonly DependencyProperty EventNameProperty = DependencyProperty.Register(
         nameof(EventName), typeof(string), typeof(EventBinding), new PropertyMetadata(null, (d, _) => ((EventBinding)d).Rehook()));
@@ -77,12 +74,6 @@ public class EventBinding : Freezable
     {
         get => (ICommand?)GetValue(CommandProperty);
         set => SetValue(CommandProperty, value);
-    }
-
-    public object? CommandParameter
-    {
-        get => GetValue(CommandParameterProperty);
-        set => SetValue(CommandParameterProperty, value);
     }
 
     public string? EventName
@@ -134,7 +125,7 @@ public class EventBinding : Freezable
 
     private void OnEvent(object sender, EventArgs e)
     {
-        var parameter = PassEventArgsToCommand ? e : CommandParameter;
+        var parameter = PassEventArgsToCommand ? e : null;
         if (Command is { } command && command.CanExecute(parameter))
             command.Execute(parameter);
     }
