@@ -34,7 +34,7 @@ public class SdcPickerViewModel : ViewModelBase
 
     public ObservableCollection<SavedDataConfiguration> Items { get; }
     public CollectionViewSource GroupedConfigurations { get; private set; }
-    public SavedDataConfiguration SelectedItem { get; set; }
+    public SavedDataConfiguration SelectedItem { get; set { field = value; OnPropertyChanged(nameof(SelectedItem)); } }
 
     public DelegateCommand OkCommand { get; }
     public DelegateCommand DeleteCommand { get; }

@@ -597,6 +597,7 @@ namespace Belroto.Audit.Usage.Reports
 			}
 
 			var columnViewModels = new List<ColumnViewModel>();
+			var sorts = new List<ColumnSort>();
 			var warnings = new List<string>();
 
 			foreach (SdcColumn sdcColumn in sdc.Columns)
@@ -607,7 +608,13 @@ namespace Belroto.Audit.Usage.Reports
 					return SdcImportResult.FromError(warnings.First());
 				}
 
+				if (!Enum.TryParse(sdcColumn.ColumnSort, out ColumnSort columnSort))
+				{
+					return SdcImportResult.FromError($"Unknown column sort: '{sdcColumn.ColumnSort}'");
+				}
+
 				columnViewModels.Add(columnVM);
+				sorts.Add(columnSort);
 			}
 
 			if (!commit)
@@ -629,6 +636,10 @@ namespace Belroto.Audit.Usage.Reports
 			OnPropertyChanged("CustomDateEnd");
 
 			Columns.Clear();
+			for (int i = 0; i < columnViewModels.Count; i++)
+			{
+				columnViewModels[i].ColumnSort = sorts[i];
+			}
 			Columns.AddRange(columnViewModels);
 
 			return SdcImportResult.FromSuccess(warnings);
