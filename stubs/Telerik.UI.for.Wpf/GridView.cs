@@ -62,6 +62,9 @@ namespace Telerik.Windows.Controls
         protected override void OnItemsSourceChanged(System.Collections.IEnumerable oldValue, System.Collections.IEnumerable newValue)
         {
             base.OnItemsSourceChanged(oldValue, newValue);
+            // Like the grid it stands in for, take changes to the items source from any thread: WPF hands them to this one.
+            if (newValue != null)
+                BindingOperations.EnableCollectionSynchronization(newValue, new object());
             ApplySortDescriptors();
         }
 
