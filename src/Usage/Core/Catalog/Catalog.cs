@@ -34,6 +34,7 @@ public class Catalog {
 
     public async Task<Database> GetDatabaseCreateAsync
         (IDbSession session, string server, string path) {
+        path = NotesUtils.NormalizeDbPath(path);
         var db = await GetDatabaseAsync(session, server, path).ConfigureAwait(false);
         return db ?? await CreateDatabaseAsync(session, server, path).ConfigureAwait(false);
     }
@@ -107,6 +108,7 @@ public class Catalog {
 
     private Database? AttachHandler(Database? db) {
         if (db != null) {
+            db.PropertyChanged -= OnDatabasePropertyChanged;
             db.PropertyChanged += OnDatabasePropertyChanged;
         }
 
@@ -115,6 +117,7 @@ public class Catalog {
 
     private User? AttachHandler(User? user) {
         if (user != null) {
+            user.PropertyChanged -= OnUserPropertyChanged;
             user.PropertyChanged += OnUserPropertyChanged;
         }
 
