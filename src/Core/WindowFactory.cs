@@ -161,8 +161,9 @@ internal class WindowFactory : IWindowFactory
             {
                 taskResult = await workingTask;
             }
-            catch (OperationCanceledException)
+            catch (Exception)
             {
+                // a fault reaches the caller once the dialog has closed
             }
             finally
             {
@@ -182,6 +183,11 @@ internal class WindowFactory : IWindowFactory
         else if (!workingTask.IsFaulted)
         {
             progressDialog.ShowDialog();
+
+            if (workingTask.IsFaulted)
+            {
+                await workingTask;
+            }
         }
 
         return taskResult;

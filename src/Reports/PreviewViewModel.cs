@@ -15,6 +15,7 @@ public class PreviewViewModel : ViewModelBase
 {
     private readonly IDataProvider dataProvider;
     private readonly CancellationTokenSource cts;
+    private readonly SynchronizationContext syncContext;
     private readonly ObservableCollection<List<object>> data = [];
     private int progress;
 
@@ -22,6 +23,7 @@ public class PreviewViewModel : ViewModelBase
     {
         this.dataProvider = dataProvider;
         this.cts = new CancellationTokenSource();
+        this.syncContext = SynchronizationContext.Current;
 
         Task.Run(LoadData, cts.Token);
 
@@ -89,7 +91,7 @@ public class PreviewViewModel : ViewModelBase
                     this.IsWaitingForData = false;
                 }
 
-                this.data.Add(renderRow);
+                this.syncContext.Post((object o) => this.data.Add(renderRow), null);
             }
 
             this.Progress = 100;

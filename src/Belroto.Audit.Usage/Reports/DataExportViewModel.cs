@@ -635,7 +635,10 @@ namespace Belroto.Audit.Usage.Reports
 			OnPropertyChanged("CustomDateStart");
 			OnPropertyChanged("CustomDateEnd");
 
-			Columns.Clear();
+			foreach (ColumnViewModel columnVM in Columns.ToList())
+			{
+				Columns.Remove(columnVM);
+			}
 			for (int i = 0; i < columnViewModels.Count; i++)
 			{
 				columnViewModels[i].ColumnSort = sorts[i];
