@@ -97,8 +97,8 @@ public partial class App
             // Acquire lock
             using var lck = EnterGlobalLock();
 
-            var context = new UsageDbContextFactory(GetContextOptions());
-            var data = new Data(context);
+            var contextFactory = new UsageDbContextFactory(GetContextOptions());
+            var data = new Data(contextFactory);
 
             FilterManager = new FilterManager(data);
 
@@ -129,8 +129,8 @@ public partial class App
         var window = new UsageWindow();
         IWindowFactory windowFactory = new WindowFactory();
 
-        var context = new UsageDbContextFactory(GetContextOptions());
-        var data = new Data(context);
+        var contextFactory = new UsageDbContextFactory(GetContextOptions());
+        var data = new Data(contextFactory);
 
         FilterManager = new FilterManager(data);
 

@@ -7,16 +7,16 @@ namespace Belroto.Audit.Usage.Core;
 
 public class UsageDbContextFactory : IDbContextFactory<UsageDbContext>
 {
-    private readonly DbContextOptions<UsageDbContext> ls;
+    private readonly DbContextOptions<UsageDbContext> options;
 
     public UsageDbContextFactory(DbContextOptions<UsageDbContext> options)
     {
-        ls = options;
+        this.options = options;
     }
 
     public UsageDbContext CreateDbContext()
     {
-        return new UsageDbContext(ls);
+        return new UsageDbContext(options);
     }
 }
 

@@ -174,7 +174,7 @@ internal class WindowFactory : IWindowFactory
 
         progressDialog.Closed += (_, _) => { viewModel.Cancel(); };
 
-        await Task.Delay((int)showDelay.TotalMilliseconds);
+        await Task.Delay(showDelay);
 
         if (workingTask.IsCompleted)
         {
