@@ -4,11 +4,11 @@ namespace Belroto.Audit.Usage.LogConvert;
 
 public partial class LogConvertDialog : RadWindow
 {
-    public LogConvertDialog(LogConvertViewModel livm)
+    public LogConvertDialog(LogConvertViewModel lcvm)
     {
         InitializeComponent();
-        this.DataContext = livm;
-        livm.CloseRequested += (s, e) => CloseRequested();
+        this.DataContext = lcvm;
+        lcvm.CloseRequested += (s, e) => CloseRequested();
     }
 
     private void CloseRequested()

@@ -10,7 +10,7 @@ namespace Belroto.Audit.Usage.LogConvert;
 /// <summary>
 /// perform the log conversion.
 /// </summary>
-public class LogConverter(LogConvert logImport)
+public class LogConverter(LogConvert logConvert)
 {
     /// <summary>
     /// performs the conversion
@@ -18,11 +18,11 @@ public class LogConverter(LogConvert logImport)
     /// <returns>task</returns>
     public async Task ConvertAsync()
     {
-        ArgumentNullException.ThrowIfNull(LogImport.DbPath, "Log.nsf location must be specified");
-        ArgumentNullException.ThrowIfNull(LogImport.DestinationDirectory, "Destination directory must be specified");
-        if (!Directory.Exists(LogImport.DestinationDirectory))
+        ArgumentNullException.ThrowIfNull(LogConvert.DbPath, "Log.nsf location must be specified");
+        ArgumentNullException.ThrowIfNull(LogConvert.DestinationDirectory, "Destination directory must be specified");
+        if (!Directory.Exists(LogConvert.DestinationDirectory))
         {
-            Directory.CreateDirectory(LogImport.DestinationDirectory);
+            Directory.CreateDirectory(LogConvert.DestinationDirectory);
         }
 
         Instant ts = SystemClock.Instance.GetCurrentInstant();
@@ -36,7 +36,7 @@ public class LogConverter(LogConvert logImport)
             while (true)
             {
                 seq++;
-                await notes.RunLogScanAsync(LogImport.DbServer, LogImport.DbPath, tempDir, lastRegisteredRecord, 20000L).ConfigureAwait(false);
+                await notes.RunLogScanAsync(LogConvert.DbServer, LogConvert.DbPath, tempDir, lastRegisteredRecord, 20000L).ConfigureAwait(false);
                 string inFile = Path.Combine(tempDir, "logscan.txt");
                 using (StreamReader outputTextStream = new StreamReader(inFile, Encoding.UTF8))
                 {
@@ -46,7 +46,7 @@ public class LogConverter(LogConvert logImport)
                 {
                     break;
                 }
-                string destinationZip = Path.Combine(LogImport.DestinationDirectory, ts.ToString("yyyyMMddHHmmss", null) + $"-{seq:000}.zip");
+                string destinationZip = Path.Combine(LogConvert.DestinationDirectory, ts.ToString("yyyyMMddHHmmss", null) + $"-{seq:000}.zip");
                 using (FileStream zipStream = new(destinationZip, FileMode.Create))
                 using (ZipArchive archive = new(zipStream, ZipArchiveMode.Create))
                 {
@@ -70,7 +70,7 @@ public class LogConverter(LogConvert logImport)
     }
 
     /// <summary>
-    /// the actual log file to import
+    /// the log conversion to perform
     /// </summary>
-    public LogConvert LogImport { get; } = logImport;
+    public LogConvert LogConvert { get; } = logConvert;
 }
