@@ -255,8 +255,7 @@ namespace Belroto.Audit.Usage.Dxl {
         }
 
         public static DateTime FromText(string text) {
-            var dtf = new DateTimeFormatter();
-            return dtf.Parse(text);
+            return new DateTimeFormatter().Parse(text);
         }
 
         // Don't compare Instants -- Notes compares local mod values like this

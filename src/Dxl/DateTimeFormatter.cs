@@ -279,28 +279,28 @@ namespace Belroto.Audit.Usage.Dxl {
         }
 
         private string AssembleDateFormats(string? f1, string? f2, string? f3, string? f4) {
-            var j = new StringBuilder();
+            var sb = new StringBuilder();
             var separator3 = false;
 
             if (f1 != null) {
-                j.Append(f1);
-                j.Append(DateSeparator1);
+                sb.Append(f1);
+                sb.Append(DateSeparator1);
             }
 
             if (f2 != null) {
-                j.Append(f2);
+                sb.Append(f2);
                 separator3 = true;
             }
 
             if (f3 != null) {
                 if (separator3) {
-                    j.Append(DateSeparator2);
+                    sb.Append(DateSeparator2);
                 }
 
-                j.Append(f3);
+                sb.Append(f3);
 
                 if (DateFormat == "yearmonthdayweekday") {
-                    j.Append(DateSeparator3);
+                    sb.Append(DateSeparator3);
                     separator3 = false;
                 }
                 else {
@@ -310,12 +310,12 @@ namespace Belroto.Audit.Usage.Dxl {
 
             if (f4 != null) {
                 if (separator3) {
-                    j.Append(DateSeparator3);
+                    sb.Append(DateSeparator3);
                 }
-                j.Append(f4);
+                sb.Append(f4);
             }
 
-            return j.ToString();
+            return sb.ToString();
         }
 
         private string BuildCustomDateFormat() {

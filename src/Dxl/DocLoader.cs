@@ -142,8 +142,7 @@ namespace Belroto.Audit.Usage.Dxl
                         case "nonxmlchar":
                             if (inChars)
                             {
-                                string tmp = rdr.GetAttribute("value");
-                                chars += (char)Int16.Parse(tmp, NumberStyles.AllowHexSpecifier);
+                                chars += (char)Int16.Parse(rdr.GetAttribute("value"), NumberStyles.AllowHexSpecifier);
                             }
                             break;
                         case "break":

@@ -169,8 +169,7 @@ namespace Belroto.Audit.Usage.Dxl
 
         internal override int CompareHelper(IValue other, bool partialMatch)
         {
-            var this_values = ((TextListValue)this.Expand()).CompareHelper(other, partialMatch);
-            return this_values;
+            return ((TextListValue)this.Expand()).CompareHelper(other, partialMatch);
         }
     }
 
@@ -227,8 +226,7 @@ namespace Belroto.Audit.Usage.Dxl
 
         internal override int CompareHelper(IValue other, bool partialMatch)
         {
-            var this_values = ((NumberListValue)this.Expand()).CompareHelper(other, partialMatch);
-            return this_values;
+            return ((NumberListValue)this.Expand()).CompareHelper(other, partialMatch);
         }
     }
 

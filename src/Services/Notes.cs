@@ -207,8 +207,8 @@ namespace Belroto.Audit.Usage.Services
 				FileName = GetExecutable("CatScan")
 			};
 			// Ensure the plugin DLLs can be found
-			var exePath = pi.EnvironmentVariables["PATH"] ?? "";
-			pi.EnvironmentVariables["PATH"] = Configuration.NotesExeDir + ";" + exePath;
+			var path = pi.EnvironmentVariables["PATH"] ?? "";
+			pi.EnvironmentVariables["PATH"] = Configuration.NotesExeDir + ";" + path;
 			if (!string.IsNullOrEmpty(Configuration.IdFilePassword))
 			{
 				pi.EnvironmentVariables["USAGE_NOTES_PASSWORD"] = Configuration.IdFilePassword;
@@ -232,13 +232,13 @@ namespace Belroto.Audit.Usage.Services
 			await using var session = data.BeginSession();
 			await foreach (var doc in LoadCatalogDocumentsAsync(stream).ConfigureAwait(false))
 			{
-				var dbUser = await LoadCatalogDocumentAsync(data, session, doc).ConfigureAwait(false);
-				if (dbUser != null)
+				var db = await LoadCatalogDocumentAsync(data, session, doc).ConfigureAwait(false);
+				if (db != null)
 				{
 					// Mark database entry as active, since it was just found in the catalog
-					dbUser.InCatalog = true;
-					dbUser.LastCataloged = ts;
-					dbUser.DeletedAsOf = null;
+					db.InCatalog = true;
+					db.LastCataloged = ts;
+					db.DeletedAsOf = null;
 				}
 			}
 		}
@@ -455,9 +455,7 @@ namespace Belroto.Audit.Usage.Services
 			{
 				if (rdr.NodeType == XmlNodeType.Element && rdr.Name == "document")
 				{
-					Document? document = null;
-					document = await DocLoader.LoadAsync(rdr).ConfigureAwait(false);
-					yield return document;
+					yield return await DocLoader.LoadAsync(rdr).ConfigureAwait(false);
 				}
 
 				await rdr.ReadAsync().ConfigureAwait(false);

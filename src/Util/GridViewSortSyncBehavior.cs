@@ -121,11 +121,10 @@ public static class GridViewSortSyncBehavior
         foreach (var item in sortState)
         {
             var column = grid.Columns[item.ColumnUniqueName];
-            var sds = grid.SortDescriptors;
             var descriptor = new ColumnSortDescriptor { Column = column };
             descriptor.SortDirection = item.SortDirection;
 
-            sds.Add(descriptor);
+            grid.SortDescriptors.Add(descriptor);
         }
 
         isSyncingSortState = false;

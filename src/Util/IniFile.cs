@@ -13,7 +13,7 @@ class IniFile
 
     public IniFile(string IniPath)
     {
-        Path = new FileInfo(IniPath).FullName.ToString();
+        Path = new FileInfo(IniPath).FullName;
     }
 
     public string Read(string Key, string Section)

@@ -63,9 +63,7 @@ public class LocalDateToDateTimeConverter : IValueConverter
         {
             var localDate = new LocalDate(dateTime.Year, dateTime.Month, dateTime.Day);
 
-            var retValue = targetType == typeof(LocalDate) ? localDate : localDate;
-
-            return retValue;
+            return localDate;
         }
 
         if (Nullable.GetUnderlyingType(value.GetType()) == typeof(DateTime))

@@ -235,14 +235,14 @@ public static class NotesUtils
 
     public static string ConvertNotesTimeZoneToId(string zone)
     {
-        const string X = "$ZN=";
-        int ich = zone.IndexOf(X);
+        const string ZonePrefix = "$ZN=";
+        int ich = zone.IndexOf(ZonePrefix);
         if (-1 == ich)
         {
             return zone;
         }
 
-        string zonename = zone[(ich + X.Length)..];
+        string zonename = zone[(ich + ZonePrefix.Length)..];
 
         // known Notes Time Zone ids:
         if (zonename.StartsWith("UTC"))
