@@ -3,7 +3,7 @@ using Belroto.Audit.Usage.Core.Catalog;
 using Belroto.Audit.Usage.Reports;
 using NodaTime;
 using Xunit;
-using DayCounts = Belroto.Audit.Usage.Core.Usage.Usage;
+using Counts = Belroto.Audit.Usage.Core.Usage.Usage;
 
 namespace Belroto.Audit.Usage.Tests;
 
@@ -34,7 +34,7 @@ public class ExportTests
 
         async Task Count(Database db, User user, LocalDate date, long count, long web = 0)
         {
-            var dc = await DayCounts.GetDayCountCreateAsync(s, db.Id, user.Id, date);
+            var dc = await Counts.GetDayCountCreateAsync(s, db.Id, user.Id, date);
             dc.Count = count;
             dc.WebCount = web;
         }
@@ -185,7 +185,7 @@ public class ExportTests
         var read = Assert.Single(new SdcManager().Configurations);
 
         Assert.Equal(("Monthly", "Detail", "Custom"), (read.Name, read.Selection.Type, read.Selection.DateRangeType));
-        Assert.Equal((new LocalDate(2024, 2, 29), (LocalDate?)null), (read.Selection.CustomDateStart, read.Selection.CustomDateEnd));
+        Assert.Equal((new LocalDate(2024, 2, 29), null), (read.Selection.CustomDateStart, read.Selection.CustomDateEnd));
         Assert.Equal(sdc.Columns.Select(x => x.AvailableKey + " " + x.ColumnSort), read.Columns.Select(x => x.AvailableKey + " " + x.ColumnSort));
     }
 

@@ -116,7 +116,7 @@ public class NotesTests
         await using (var s = data.BeginSession())
         {
             var mail = (await data.Catalog.GetDatabaseAsync(s, Alpha, "mail/jane.nsf"))!;
-            Assert.Equal(("Jane's Mail", 2048L, Jane + "\tLocalDomainAdmins", true, "85258A0000123456", (Instant?)Jan1, true),
+            Assert.Equal(("Jane's Mail", 2048L, Jane + "\tLocalDomainAdmins", true, "85258A0000123456", Jan1, true),
                 (mail.Title, mail.DbSize, mail.ManagerList, mail.RepSendDel, mail.ReplicaId, mail.DbCreationDate, mail.InCatalog));
             Assert.NotNull(mail.LastCataloged);
             Assert.True((await data.Catalog.GetDatabaseAsync(s, Beta, "apps/b.nsf"))!.InCatalog);
@@ -229,13 +229,13 @@ public class NotesTests
         await using var s = data.BeginSession();
         var dbs = await ((DbSession)s).UsageDbContext.Databases.ToListAsync();
         Assert.Equal([
-            ("anon/db.nsf", "Anon A", false, (Instant?)Jan1, (Instant?)null),
+            ("anon/db.nsf", "Anon A", false, Jan1, null),
             ("anon/db1.nsf", "Anon B", true, Jan1, null),
             ("c.nsf", "C", false, Feb1, Feb1),
             ("d.nsf", null, false, null, null),
         ], dbs.Where(d => d.Server == Alpha).Select(d => (d.Pathname, d.Title, d.InCatalog, d.LastCataloged, d.DeletedAsOf)).Order());
         Assert.Equal(4, dbs.Count);
         var users = await ((DbSession)s).UsageDbContext.Users.ToListAsync();
-        Assert.Equal([(Alpha, true, (Instant?)null), ("CN=Anon1/O=Acme", false, Jan1)], users.Select(u => (u.Name, u.IsServer, u.LastCataloged)).Order());
+        Assert.Equal([(Alpha, true, null), ("CN=Anon1/O=Acme", false, Jan1)], users.Select(u => (u.Name, u.IsServer, u.LastCataloged)).Order());
     }
 }

@@ -49,13 +49,13 @@ public class UsageTests
         var dbs = (await data.Usage.GetDatabaseSummariesAsync(s)).ToDictionary(d => d.Pathname);
         Assert.Equal(["apps/b.nsf", "apps/idle.nsf", "mail/jane.nsf"], dbs.Keys.Order());
         var mail = dbs["mail/jane.nsf"];
-        Assert.Equal((9L, 3L, 3, 1, (LocalDate?)new LocalDate(2024, 2, 3)), (mail.Count, mail.WebCount, mail.UniqueDays, mail.UniqueUsers, mail.LastUsed));
-        Assert.Equal((0L, (LocalDate?)null), (dbs["apps/idle.nsf"].Count, dbs["apps/idle.nsf"].LastUsed));
+        Assert.Equal((9L, 3L, 3, 1, new LocalDate(2024, 2, 3)), (mail.Count, mail.WebCount, mail.UniqueDays, mail.UniqueUsers, mail.LastUsed));
+        Assert.Equal((0L, null), (dbs["apps/idle.nsf"].Count, dbs["apps/idle.nsf"].LastUsed));
 
         var users = await data.Usage.GetUserSummariesAsync(s);
         Assert.DoesNotContain(users, u => u.Name == Bob);
         var jane = Assert.Single(users, u => u.Name == Jane);
-        Assert.Equal((13L, 2, (LocalDate?)new LocalDate(2024, 2, 10)), (jane.TotalCount, jane.DistinctServers, jane.LastUsed));
+        Assert.Equal((13L, 2, new LocalDate(2024, 2, 10)), (jane.TotalCount, jane.DistinctServers, jane.LastUsed));
     }
 
     [Fact]
