@@ -63,11 +63,17 @@ public class DbSession : IDbSession
         {
             if (disposing)
             {
-                if (IsSaveOnDispose)
+                try
                 {
-                    this.UsageDbContext.SaveChanges();
+                    if (IsSaveOnDispose)
+                    {
+                        this.UsageDbContext.SaveChanges();
+                    }
                 }
-                this.UsageDbContext.Dispose();
+                finally
+                {
+                    this.UsageDbContext.Dispose();
+                }
             }
 
             this.disposedValue = true;
@@ -78,11 +84,17 @@ public class DbSession : IDbSession
     {
         if (!this.disposedValue)
         {
-            if (IsSaveOnDispose)
+            try
             {
-                await this.UsageDbContext.SaveChangesAsync().ConfigureAwait(false);
+                if (IsSaveOnDispose)
+                {
+                    await this.UsageDbContext.SaveChangesAsync().ConfigureAwait(false);
+                }
             }
-            await this.UsageDbContext.DisposeAsync().ConfigureAwait(false);
+            finally
+            {
+                await this.UsageDbContext.DisposeAsync().ConfigureAwait(false);
+            }
         }
     }
 

@@ -299,7 +299,7 @@ namespace Belroto.Audit.Usage.Dxl {
 
                 sb.Append(f3);
 
-                if (DateFormat == "yearmonthdayweekday") {
+                if (DateFormat == "yearmonthdayweekday" && f4 != null) {
                     sb.Append(DateSeparator3);
                     separator3 = false;
                 }

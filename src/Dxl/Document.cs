@@ -353,7 +353,23 @@ namespace Belroto.Audit.Usage.Dxl
                 }
             }
 
-            return this.DateTime.Length - other.DateTime.Length;
+            if (this.DateTime.Length != other.DateTime.Length)
+            {
+                return this.DateTime.Length - other.DateTime.Length;
+            }
+
+            var otherPairs = other.Expand().DateTimePair;
+            for (int i = 0; i < Math.Min(pairValues.Count, otherPairs.Length); ++i)
+            {
+                int compare = new DateTimeListValue(pairValues[i].DateTime1, pairValues[i].DateTime2)
+                    .CompareHelper(new DateTimeListValue(otherPairs[i].DateTime1, otherPairs[i].DateTime2), partialMatch);
+                if (compare != 0)
+                {
+                    return compare;
+                }
+            }
+
+            return pairValues.Count - otherPairs.Length;
         }
     }
 

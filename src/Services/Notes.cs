@@ -181,6 +181,7 @@ namespace Belroto.Audit.Usage.Services
 		private void RunExe(string arguments)
 		{
 			StartProcess(arguments, out var pi, out var p);
+			using var process = p;
 
 			p.WaitForExit();
 			if (0 != p.ExitCode)
@@ -192,6 +193,7 @@ namespace Belroto.Audit.Usage.Services
 		private async Task RunExeAsync(string arguments)
 		{
 			StartProcess(arguments, out var pi, out var p);
+			using var process = p;
 
 			await p.WaitForExitAsync().ConfigureAwait(false);
 			if (0 != p.ExitCode)

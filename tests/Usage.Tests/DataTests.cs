@@ -1,4 +1,7 @@
 using Belroto.Audit.Usage.Core;
+using Microsoft.EntityFrameworkCore;
+using NodaTime;
+using Counts = Belroto.Audit.Usage.Core.Usage.Usage;
 using Xunit;
 
 namespace Belroto.Audit.Usage.Tests;
@@ -48,5 +51,23 @@ public class DataTests
         }
         Assert.Equal(1, data.GetStats().DbCount);
         Assert.Equal(1, changes);
+    }
+
+    [Fact]
+    public async Task ASessionWhoseSaveFailsStillClosesItsContext()
+    {
+        using var folder = new ProgramFolder();
+        var data = ProgramFolder.OpenData();
+
+        // a count for a database and user that don't exist breaks a foreign key
+        var session = (DbSession)data.BeginSession();
+        await Counts.InsertDayCountAsync(session, 99, 99, new LocalDate(2024, 3, 1), 1, 0);
+        Assert.Throws<DbUpdateException>(session.Dispose);
+        Assert.Throws<ObjectDisposedException>(() => session.UsageDbContext.Model);
+
+        var asyncSession = (DbSession)data.BeginSession();
+        await Counts.InsertDayCountAsync(asyncSession, 99, 99, new LocalDate(2024, 3, 1), 1, 0);
+        await Assert.ThrowsAsync<DbUpdateException>(async () => await asyncSession.DisposeAsync());
+        Assert.Throws<ObjectDisposedException>(() => asyncSession.UsageDbContext.Model);
     }
 }

@@ -1,4 +1,5 @@
 using System.Xml;
+using System.Xml.Linq;
 using Belroto.Audit.Usage.Dxl;
 using NodaTime;
 using Xunit;
@@ -44,5 +45,30 @@ public class DxlTests
     {
         var doc = await LoadAsync($"<item name='When'><datetime>{text}</datetime></item>");
         Assert.Null(doc.GetItemValueInstant("When"));
+    }
+
+    [Fact]
+    public async Task TimeRangesCompareByTheirDatePairs()
+    {
+        static string Range(string from, string to) =>
+            $"<item name='Range'><datetimelist><datetimepair><datetime>{from}</datetime><datetime>{to}</datetime></datetimepair></datetimelist></item>";
+        var march = (await LoadAsync(Range("20240301", "20240310")))["range"].Value;
+        var april = (await LoadAsync(Range("20240401", "20240410")))["range"].Value;
+
+        Assert.True(march.CompareTo(april, false) < 0);
+        Assert.True(april.CompareTo(march, false) > 0);
+        Assert.Equal(0, march.CompareTo((await LoadAsync(Range("20240301", "20240310")))["range"].Value, false));
+    }
+
+    [Fact]
+    public void ACustomDateWithoutItsWeekdayEndsWithTheDay()
+    {
+        var formatter = new DateTimeFormatter(XElement.Parse("""
+            <datetimeformat show='date' preference='custom' date='yearmonthday' dateformat='yearmonthdayweekday'
+                yearformat='fourdigityear' monthformat='twodigitmonth' dayformat='twodigitday' weekdayformat='shortname'
+                dateseparator1='-' dateseparator2='-' dateseparator3=' '/>
+            """));
+
+        Assert.Equal("2024-03-01", formatter.Format(Dxl.DateTime.CreateDate(2024, 3, 1)));
     }
 }
