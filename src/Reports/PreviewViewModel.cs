@@ -94,6 +94,7 @@ public class PreviewViewModel : ViewModelBase
                 this.syncContext.Post((object o) => this.data.Add(renderRow), null);
             }
 
+            this.IsWaitingForData = false;
             this.Progress = 100;
         }
         catch (OperationCanceledException)

@@ -55,9 +55,10 @@ public class SdcPickerViewModel : ViewModelBase
         {
             this.sdcManager.Save();
         }
-        catch
+        catch (Exception e)
         {
             this.sdcManager.Add(this.SelectedItem);
+            windowFactory.Alert(this.ModalOwner, $"Error '{e.Message}' deleting configuration '{this.SelectedItem.Name}'");
             return;
         }
 

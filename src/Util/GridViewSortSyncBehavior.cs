@@ -34,6 +34,24 @@ public static class GridViewSortSyncBehavior
 
         grid.Sorted -= Grid_Sorted;
         grid.Sorted += Grid_Sorted;
+
+        // The descriptor holds each grid it watches until told to stop: stop while the grid is unloaded
+        grid.Loaded -= Grid_Loaded;
+        grid.Loaded += Grid_Loaded;
+        grid.Unloaded -= Grid_Unloaded;
+        grid.Unloaded += Grid_Unloaded;
+    }
+
+    private static void Grid_Loaded(object sender, RoutedEventArgs e)
+    {
+        SubscribeToItemsSourceChanges((RadGridView)sender);
+    }
+
+    private static void Grid_Unloaded(object sender, RoutedEventArgs e)
+    {
+        System.ComponentModel.DependencyPropertyDescriptor
+            .FromProperty(RadGridView.ItemsSourceProperty, typeof(RadGridView))?
+            .RemoveValueChanged(sender, Grid_ItemsSourceChangedHandler);
     }
 
     private static void SubscribeToItemsSourceChanges(RadGridView grid)

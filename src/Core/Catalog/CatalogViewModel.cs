@@ -391,11 +391,11 @@ public class CatalogViewModel : ViewModelBase
 
     private void OnDatabaseChanged(object? sender, DatabaseChangedEventArgs e)
     {
-        var summary = Databases.Result.FirstOrDefault(x => x.Database.Id == e.Database.Id);
+        var summary = Databases.Result?.FirstOrDefault(x => x.Database.Id == e.Database.Id);
         if (e.Database.Include)
         {
             if (summary == null)
-                Databases.Result.Add(new(e.Database));
+                Databases.Result?.Add(new(e.Database));
             else
             {
                 if (!ReferenceEquals(summary.Database, e.Database))
@@ -419,11 +419,11 @@ public class CatalogViewModel : ViewModelBase
 
     private void OnUserChanged(object? sender, UserChangedEventArgs e)
     {
-        var summary = Users.Result.FirstOrDefault(x => x.User.Id == e.User.Id);
+        var summary = Users.Result?.FirstOrDefault(x => x.User.Id == e.User.Id);
         if (e.User.Include)
         {
             if (summary == null)
-                Users.Result.Add(new(e.User));
+                Users.Result?.Add(new(e.User));
             else
             {
                 if (!ReferenceEquals(summary.User, e.User))
